@@ -1,0 +1,3 @@
+namespace Alreria.Client;
+internal enum EndpointHealth{Unknown,Probing,Available,Degraded,Unavailable,Connected}
+internal enum ProbeKind{TcpReachability,UdpWeakSignal}
