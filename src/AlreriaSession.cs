@@ -3,8 +3,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 namespace Alreria.Client;
-internal sealed class AlreriaSession{readonly string directory;string? accessToken;readonly HttpClient http=new(){BaseAddress=new Uri("https://get.vpnservice.example"),Timeout=TimeSpan.FromSeconds(20)};
+internal sealed class AlreriaSession{readonly string directory;string? accessToken;readonly HttpClient http=new(){BaseAddress=new Uri(Environment.GetEnvironmentVariable("ALRERIA_API")??"https://get.vpnservice.example"),Timeout=TimeSpan.FromSeconds(20)};
 readonly SemaphoreSlim refreshGate=new(1,1);
+internal static readonly string[] Capabilities={"awg3","vless_reality","shadowsocks_2022","vmess","hysteria2"};
 internal AlreriaSession(string directory){this.directory=directory;Directory.CreateDirectory(directory);}
 internal bool HasSession=>Read("refresh") is not null;
 string PathFor(string name)=>Path.Combine(directory,name+".bin");
@@ -33,7 +34,7 @@ internal void RecordCandidateFailure(string endpointId){
 internal void MarkLastKnownGood(string endpointId){WriteAtomic("last-good",endpointId);var failures=ReadCandidateFailures();if(failures.Remove(endpointId))WriteCandidateFailures(failures);}
 internal async Task LoginAsync(string login,string password){
  var device=DeviceId;
- Persist(await Post("/api/client/v1/auth/login",new{login,password,device_id=device,device_name=Environment.MachineName,platform="windows",client_id="c2.3",provider="amnezia-box",capabilities=new[]{"awg3","vless_reality","shadowsocks_2022","vmess","hysteria2"}}));
+ Persist(await Post("/api/client/v1/auth/login",new{login,password,device_id=device,device_name=Environment.MachineName,platform="windows",client_id="c2.3",provider="amnezia-box",capabilities=Capabilities}));
  if(Read("device")is null)WriteAtomic("device",device);
 }
 internal async Task<string> ProfileAsync()=>(await ProfileEnvelopeAsync()).NativeProfile;
