@@ -3,7 +3,6 @@
 // dropping: the same, but closes each TCP connection at once; offline: no listener). Run: AlreriaServer.exe <data.json> <prefix>
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 namespace Alreria.Stubs;
@@ -36,7 +35,7 @@ public static class AlreriaServer{
    var bytes=Encoding.UTF8.GetBytes(reply?.ToJsonString()??"{}");context.Response.ContentType="application/json";context.Response.OutputStream.Write(bytes,0,bytes.Length);context.Response.Close();
   }
  }
- static string Token()=>Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
+ static string Token()=>Guid.NewGuid().ToString("N");
  static void Serve(int port,bool dropping){
   var tcp=new TcpListener(IPAddress.Loopback,port);tcp.Start();var udp=new UdpClient(new IPEndPoint(IPAddress.Loopback,port));
   new Thread(()=>{while(true){var client=tcp.AcceptTcpClient();if(dropping)client.Close();else lock(held)held.Add(client);}}){IsBackground=true}.Start();
