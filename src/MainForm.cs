@@ -32,7 +32,7 @@ internal sealed class MainForm:Form{
  internal Task StartAsync()=>session.HasSession?ShowLocationsAsync():Task.CompletedTask;
  internal async Task SignInAsync(){
   signIn.Enabled=false;
-  try{await session.LoginAsync(login.Text,password.Text);password.Clear();status.Text="";await ShowLocationsAsync();}
+  try{await session.LoginAsync(login.Text,password.Text);password.Clear();await ShowLocationsAsync();}
   catch(Exception error){status.Text=AlreriaUiText.LoginFailure(error);signIn.Text="Повторить вход";}finally{signIn.Enabled=true;}
  }
  Task ShowLocationsAsync(){View(true);return LoadLocationsAsync();}
