@@ -55,10 +55,10 @@ internal sealed class MainForm:Form{
    var probed=await Task.WhenAll(session.ApplyLocalSelectionState(current.Candidates).Select(c=>c.EndpointId==previous?Task.FromResult(c with{Health=EndpointHealth.Connected}):Probe(c,profile)));
    var ranked=AlreriaAutomatic.Rank(probed,new HashSet<string>(AlreriaSession.Capabilities),DateTimeOffset.UtcNow,automatic?null:location,protocols.SelectedIndex>0?protocols.SelectedItem as string:null,previous);
    if(automatic){
-    var results=new List<AlreriaPlatformProbeResult>();foreach(var c in ranked)results.Add(await Task.Run(()=>PlatformProbe(c)));
+    var results=new List<AlreriaPlatformProbeResult>();foreach(var c in ranked)results.Add(await Task.Run(()=>PlatformProbe(c,current.NativeProfile)));
     var best=AlreriaAutomatic.BestPlatformCoverage(results,ranked.ToDictionary(c=>c.EndpointId,c=>c.Location)).Select(r=>r.EndpointId).ToList();ranked=ranked.OrderBy(c=>best.Contains(c.EndpointId)?0:1).ToList();
    }
-   active=await Task.Run(()=>AlreriaAutomatic.Connect(ranked,Attempt,_=>Stop()));
+   active=await Task.Run(()=>AlreriaAutomatic.Connect(ranked,c=>Attempt(c,current.NativeProfile),_=>Stop()));
   }catch(Exception error){lastError=error;Stop();}
   status.Text=active is {} connected?$"Подключено: {connected.Location}":AlreriaUiText.ConnectionFailure(lastError??new IOException());
   connect.Text=active is null?"Повторить подключение":"Подключить";connect.Enabled=true;
@@ -71,19 +71,19 @@ internal sealed class MainForm:Form{
    return c with{Health=EndpointHealth.Available,LatencyMs=(int)watch.ElapsedMilliseconds};
   }catch(SocketException){return c with{Health=EndpointHealth.Unavailable};}
  }
- AlreriaPlatformProbeResult PlatformProbe(AlreriaCandidate c){
+ AlreriaPlatformProbeResult PlatformProbe(AlreriaCandidate c,string nativeProfile){
   var reachable=new Dictionary<string,int>();
-  try{Up(c);Task.WaitAll(AlreriaPlatformAvailability.Targets.Select(async target=>{var watch=Stopwatch.StartNew();try{using var response=await web.GetAsync(target.Value);if(AlreriaPlatformAvailability.IsReachableHttpStatus((int)response.StatusCode))lock(reachable)reachable[target.Key]=(int)watch.ElapsedMilliseconds;}catch{}}).ToArray());}
+  try{Up(c,nativeProfile);Task.WaitAll(AlreriaPlatformAvailability.Targets.Select(async target=>{var watch=Stopwatch.StartNew();try{using var response=await web.GetAsync(target.Value);if(AlreriaPlatformAvailability.IsReachableHttpStatus((int)response.StatusCode))lock(reachable)reachable[target.Key]=(int)watch.ElapsedMilliseconds;}catch{}}).ToArray());}
   catch{}finally{Stop();}
   return new(c.EndpointId,reachable);
  }
- bool Attempt(AlreriaCandidate c){
-  try{Up(c);session.ProfileAsync().GetAwaiter().GetResult();session.MarkLastKnownGood(c.EndpointId);return true;}
+ bool Attempt(AlreriaCandidate c,string nativeProfile){
+  try{Up(c,nativeProfile);session.ProfileAsync().GetAwaiter().GetResult();session.MarkLastKnownGood(c.EndpointId);return true;}
   catch(Exception error)when(error is not FileNotFoundException and not UnauthorizedAccessException){lastError=error;session.RecordCandidateFailure(c.EndpointId);return false;}
  }
- void Up(AlreriaCandidate c){
+ void Up(AlreriaCandidate c,string nativeProfile){
   Say(AlreriaUiText.ConnectionProgress(c));var path=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"amnezia-box.exe");if(!File.Exists(path))throw new FileNotFoundException(null,path);
-  var config=JsonNode.Parse(envelope!.NativeProfile)!;(config["route"]??=new JsonObject())["final"]=c.EndpointId;File.WriteAllText(ProfilePath,config.ToJsonString());
+  var config=JsonNode.Parse(nativeProfile)!;(config["route"]??=new JsonObject())["final"]=c.EndpointId;File.WriteAllText(ProfilePath,config.ToJsonString());
   try{module=Process.Start(new ProcessStartInfo(path,$"run -c \"{ProfilePath}\""){UseShellExecute=false,RedirectStandardOutput=true,CreateNoWindow=true});}catch(Win32Exception error){throw new UnauthorizedAccessException(error.Message,error);}
   var line=module!.StandardOutput.ReadLine();Thread.Sleep(500);if(module.HasExited)throw new IOException(line);
  }
