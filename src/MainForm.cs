@@ -11,7 +11,7 @@ internal sealed class MainForm:Form{
  internal readonly ListBox locations=new(),protocols=new();
  internal readonly Label status=new();
  internal Process? module;
- AlreriaSession.ProfileEnvelope? envelope;AlreriaCandidate? active;Exception? lastError;
+ AlreriaSession.ProfileEnvelope? envelope;AlreriaCandidate? active;Exception? lastError;readonly object gate=new();volatile bool disconnected;
  static readonly HttpClient web=new(){Timeout=TimeSpan.FromSeconds(3)};
  string ProfilePath=>Path.Combine(directory,"amnezia-box.json");
  internal MainForm(string? dataDirectory){
@@ -26,7 +26,7 @@ internal sealed class MainForm:Form{
   column.SetBounds((ClientSize.Width-width)/2,0,width,ClientSize.Height);foreach(Control c in column.Controls)c.Width=AlreriaLayout.ChildWidth(width,column.Padding.Horizontal,dpi);
   locations.Height=AlreriaLayout.Scale(120,dpi);protocols.Height=AlreriaLayout.Scale(90,dpi);status.Height=AlreriaLayout.Scale(80,dpi);
  }
- protected override void OnFormClosed(FormClosedEventArgs e){Stop();base.OnFormClosed(e);}
+ protected override void OnFormClosed(FormClosedEventArgs e){Disconnect();base.OnFormClosed(e);}
  void View(bool signedIn){for(int i=0;i<column.Controls.Count-1;i++)column.Controls[i].Visible=i<5!=signedIn;}
  void Say(string text){if(ui is null)status.Text=text;else ui.Send(_=>status.Text=text,null);}
  internal Task StartAsync()=>session.HasSession?ShowLocationsAsync():Task.CompletedTask;
@@ -44,11 +44,11 @@ internal sealed class MainForm:Form{
  static void Fill(ListBox box,IEnumerable<string> values){box.Items.Clear();box.Items.Add(AlreriaAutomatic.AutomaticLocation);box.Items.AddRange(values.Distinct().ToArray());box.SelectedIndex=0;}
  internal async Task LogoutAsync(){Disconnect();await session.LogoutAsync();SignedOut();}
  void SignedOut(){envelope=null;locations.Items.Clear();protocols.Items.Clear();status.Text="";signIn.Text="Войти";View(false);}
- internal void Disconnect(){Stop();active=null;status.Text="Отключено";connect.Text="Подключить";}
- void Stop(){try{module?.Kill();module?.WaitForExit();}catch{}module=null;File.Delete(ProfilePath);}
+ internal void Disconnect(){disconnected=true;Stop();active=null;status.Text="Отключено";connect.Text="Подключить";}
+ void Stop(){lock(gate){try{module?.Kill();module?.WaitForExit();}catch{}module=null;File.Delete(ProfilePath);}}
  internal async Task ConnectAsync(){
   if(envelope is not {} current)return;
-  connect.Enabled=false;var previous=active?.EndpointId;Stop();active=null;lastError=null;
+  connect.Enabled=false;var previous=active?.EndpointId;Stop();active=null;lastError=null;disconnected=false;
   try{
    var profile=JsonNode.Parse(current.NativeProfile)!;var chosen=locations.SelectedItem as string;
    var location=AlreriaAutomatic.ResolveLocationPreference(chosen,current.Candidates.Select(c=>c.Location).Distinct(),chosen!=AlreriaAutomatic.AutomaticLocation);var automatic=location==AlreriaAutomatic.AutomaticLocation;
@@ -60,8 +60,8 @@ internal sealed class MainForm:Form{
    }
    active=await Task.Run(()=>AlreriaAutomatic.Connect(ranked,c=>Attempt(c,current.NativeProfile),_=>Stop()));
   }catch(Exception error){lastError=error;Stop();}
-  status.Text=active is {} connected?$"Подключено: {connected.Location}":AlreriaUiText.ConnectionFailure(lastError??new IOException());
-  connect.Text=active is null?"Повторить подключение":"Подключить";connect.Enabled=true;
+  if(disconnected)Disconnect();else{status.Text=active is {} connected?$"Подключено: {connected.Location}":AlreriaUiText.ConnectionFailure(lastError??new IOException());
+  connect.Text=active is null?"Повторить подключение":"Подключить";}connect.Enabled=true;
  }
  static async Task<AlreriaCandidate> Probe(AlreriaCandidate c,JsonNode profile){
   var outbound=profile["outbounds"]!.AsArray().First(o=>(string?)o!["tag"]==c.EndpointId)!;string host=(string)outbound["server"]!;int port=(int)outbound["server_port"]!;var watch=Stopwatch.StartNew();
@@ -79,12 +79,13 @@ internal sealed class MainForm:Form{
  }
  bool Attempt(AlreriaCandidate c,string nativeProfile){
   try{Up(c,nativeProfile);session.ProfileAsync().GetAwaiter().GetResult();session.MarkLastKnownGood(c.EndpointId);return true;}
-  catch(Exception error)when(error is not FileNotFoundException and not UnauthorizedAccessException){lastError=error;session.RecordCandidateFailure(c.EndpointId);return false;}
+  catch(Exception error)when(error is not FileNotFoundException and not UnauthorizedAccessException&&!disconnected){lastError=error;session.RecordCandidateFailure(c.EndpointId);return false;}
  }
  void Up(AlreriaCandidate c,string nativeProfile){
   Say(AlreriaUiText.ConnectionProgress(c));var path=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"amnezia-box.exe");if(!File.Exists(path))throw new FileNotFoundException(null,path);
-  var config=JsonNode.Parse(nativeProfile)!;(config["route"]??=new JsonObject())["final"]=c.EndpointId;File.WriteAllText(ProfilePath,config.ToJsonString());
-  try{module=Process.Start(new ProcessStartInfo(path,$"run -c \"{ProfilePath}\""){UseShellExecute=false,RedirectStandardOutput=true,CreateNoWindow=true});}catch(Win32Exception error){throw new UnauthorizedAccessException(error.Message,error);}
-  var line=module!.StandardOutput.ReadLine();Thread.Sleep(500);if(module.HasExited)throw new IOException(line);
+  var config=JsonNode.Parse(nativeProfile)!;(config["route"]??=new JsonObject())["final"]=c.EndpointId;Process started;
+  lock(gate){if(disconnected)throw new OperationCanceledException();File.WriteAllText(ProfilePath,config.ToJsonString());
+  try{module=started=Process.Start(new ProcessStartInfo(path,$"run -c \"{ProfilePath}\""){UseShellExecute=false,RedirectStandardOutput=true,CreateNoWindow=true})!;}catch(Win32Exception error){throw new UnauthorizedAccessException(error.Message,error);}}
+  string? line=null;var output=new ManualResetEventSlim();started.OutputDataReceived+=(_,e)=>{line??=e.Data;output.Set();};started.BeginOutputReadLine();output.Wait(5000);Thread.Sleep(500);if(started.HasExited)throw new IOException(line);
  }
 }

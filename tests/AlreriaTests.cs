@@ -45,6 +45,8 @@ public sealed class AlreriaTests{
   var dropped=session.ApplyLocalSelectionState(new[]{new AlreriaCandidate("nl-reality","Нидерланды","VLESS_REALITY","vless_reality")})[0];
   Assert.Equal(1,dropped.Failures);Assert.InRange((dropped.CooldownUntil!.Value-DateTimeOffset.UtcNow).TotalSeconds,50,61);
   var module=form.module!;form.Disconnect();Assert.True(module.HasExited);
+  var connecting=form.ConnectAsync();form.Disconnect();await connecting;
+  Assert.Equal("Отключено",form.status.Text);Assert.Null(form.module);Assert.Equal(0,session.ApplyLocalSelectionState(new[]{new AlreriaCandidate("nl-awg","Нидерланды","AWG3","awg3")})[0].Failures);
  }
  [Fact] public async Task MissingModuleShowsTheFileNotFoundText(){
   var module=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"amnezia-box.exe");var form=await SignedIn(NewDirectory());File.Move(module,module+".away");
