@@ -1,4 +1,3 @@
-using Alreria.Client;
 namespace Alreria.Client;
 static class Program
 {
