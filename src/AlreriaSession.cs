@@ -43,9 +43,9 @@ internal async Task<ProfileEnvelope> ProfileEnvelopeAsync(){
  var token=await AccessAsync();
  using var request=new HttpRequestMessage(HttpMethod.Get,"/api/client/v1/profile");request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);
  using var response=await http.SendAsync(request);
- if(response.StatusCode==System.Net.HttpStatusCode.Unauthorized||response.StatusCode==System.Net.HttpStatusCode.Forbidden){await refreshGate.WaitAsync();try{if(accessToken==token)accessToken=null;}finally{refreshGate.Release();}token=await AccessAsync();using var retry=new HttpRequestMessage(HttpMethod.Get,"/api/client/v1/profile");retry.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);using var retryResponse=await http.SendAsync(retry);if(retryResponse.StatusCode==System.Net.HttpStatusCode.Unauthorized||retryResponse.StatusCode==System.Net.HttpStatusCode.Forbidden){Clear();throw new UnauthorizedAccessException();}retryResponse.EnsureSuccessStatusCode();var retryText=await retryResponse.Content.ReadAsStringAsync();return ParseEnvelope(retryText);}
- response.EnsureSuccessStatusCode();using var doc=JsonDocument.Parse(await response.Content.ReadAsStringAsync());
- return ParseEnvelope(doc.RootElement.GetRawText());
+ if(response.StatusCode==System.Net.HttpStatusCode.Unauthorized||response.StatusCode==System.Net.HttpStatusCode.Forbidden){await refreshGate.WaitAsync();try{if(accessToken==token)accessToken=null;}finally{refreshGate.Release();}token=await AccessAsync();using var retry=new HttpRequestMessage(HttpMethod.Get,"/api/client/v1/profile");retry.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);using var retryResponse=await http.SendAsync(retry);if(retryResponse.StatusCode==System.Net.HttpStatusCode.Unauthorized||retryResponse.StatusCode==System.Net.HttpStatusCode.Forbidden){Clear();throw new UnauthorizedAccessException();}retryResponse.EnsureSuccessStatusCode();return ParseEnvelope(await retryResponse.Content.ReadAsStringAsync());}
+ response.EnsureSuccessStatusCode();
+ return ParseEnvelope(await response.Content.ReadAsStringAsync());
 }
 ProfileEnvelope ParseEnvelope(string text){
    using var doc=JsonDocument.Parse(text);var candidates=new List<AlreriaCandidate>();
